@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+
+namespace JalvaTor.SentrySkinCompat.Pure
+{
+    /// <summary>
+    /// Last Unity material identity and selected GUID observed for each
+    /// renderer, keyed by renderer identity. No UnityEngine object is
+    /// dereferenced by this ledger, and it has no internal lock: the
+    /// caller serializes every access.
+    /// </summary>
+    public sealed class SentryMaterialBindingLedger
+    {
+        public const int Capacity = 256;
+
+        private readonly Dictionary<int, Entry> _entries =
+            new Dictionary<int, Entry>();
+
+        private readonly Queue<int> _order = new Queue<int>();
+
+        public int Count => _entries.Count;
+
+        public bool NeedsRebind(int rendererId, int materialId, string? groupGuid)
+        {
+            // Zero ids are treated as unidentified, so they always report a rebind.
+            if (rendererId == 0 || materialId == 0)
+            {
+                return true;
+            }
+
+            if (!_entries.TryGetValue(rendererId, out Entry entry))
+            {
+                return true;
+            }
+
+            if (entry.MaterialId != materialId)
+            {
+                return true;
+            }
+
+            // A null group is stored and compared as empty, so null and "" count as the same
+            // selection.
+            return !string.Equals(entry.GroupGuid, groupGuid ?? string.Empty, StringComparison.Ordinal);
+        }
+
+        public bool Record(int rendererId, int materialId, string? groupGuid)
+        {
+            if (rendererId == 0)
+            {
+                return false;
+            }
+
+            // True when an entry for the renderer already existed and is overwritten. False for a
+            // newly tracked renderer.
+            bool fresh = _entries.ContainsKey(rendererId);
+            _entries[rendererId] = new Entry(materialId, groupGuid ?? string.Empty);
+            // Only a new renderer joins the eviction order. An overwrite keeps its original place,
+            // so eviction follows first recording, not latest use.
+            if (!fresh)
+            {
+                _order.Enqueue(rendererId);
+                Trim();
+            }
+
+            return fresh;
+        }
+
+        public bool TryGet(int rendererId, out int materialId, out string groupGuid)
+        {
+            materialId = 0;
+            groupGuid = string.Empty;
+            if (!_entries.TryGetValue(rendererId, out Entry entry))
+            {
+                return false;
+            }
+
+            materialId = entry.MaterialId;
+            groupGuid = entry.GroupGuid;
+            return true;
+        }
+
+        public bool Forget(int rendererId)
+        {
+            return _entries.Remove(rendererId);
+        }
+
+        public void Clear()
+        {
+            _entries.Clear();
+            _order.Clear();
+        }
+
+        private void Trim()
+        {
+            // Forget does not touch the order queue, so ids that are no longer present are simply
+            // dequeued here. The 257th distinct renderer evicts the one recorded earliest.
+            while (_entries.Count > Capacity && _order.Count > 0)
+            {
+                int oldest = _order.Dequeue();
+                if (_entries.ContainsKey(oldest))
+                {
+                    _entries.Remove(oldest);
+                }
+            }
+        }
+
+        public readonly struct Entry
+        {
+            public Entry(int materialId, string groupGuid)
+            {
+                MaterialId = materialId;
+                GroupGuid = groupGuid;
+            }
+
+            public int MaterialId { get; }
+
+            public string GroupGuid { get; }
+        }
+    }
+}
