@@ -38,6 +38,8 @@ internal static class SentryFlushQueue
     {
         public int HolderId { get; }
         public object Token { get; }
+        /// <summary>The instance id of the material whose texture slots this entry writes; 0 once it is gone.</summary>
+        public int TextureId => MaterialIdOf(Material);
         public Material? Material;
         /// <summary>
         /// The renderer that holds the owner token: settlement reads ITS shared material instead of assuming
@@ -166,7 +168,7 @@ internal static class SentryFlushQueue
             groupGuid,
             groupDirectory,
             now,
-            deadline: 20.0
+            deadlineSeconds: 20.0
         );
         string reason;
         lock (Gate)
@@ -584,7 +586,7 @@ internal static class SentryFlushQueue
     /// </summary>
     private static void HandleEviction(Entry entry, SlotWork slot, SentryEvictionOutcome eviction)
     {
-        if (eviction == SentryEvictionOutcome.None)
+        if (eviction == SentryEvictionOutcome.NotAttempted)
             return;
         // Every eviction outcome is recorded, counted or not, so the state dump can tell a proved
         // recovery from a cache loss that nothing repaired.

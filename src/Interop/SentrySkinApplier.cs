@@ -98,7 +98,7 @@ namespace JalvaTor.SentrySkinCompat.Interop
             Skins.Manifest.SkinGroup probeGroup = null;
             bool hasSelection = selectionFound &&
                                 !string.IsNullOrEmpty(groupGuid) &&
-                                Skins.SkinManager.TryGetGroup(groupGuid, ref probeGroup) &&
+                                Skins.SkinManager.TryGetGroup(groupGuid, out probeGroup) &&
                                 probeGroup != null;
             int meshTargetCount = 0;
             int resolvedTargetCount = 0;

@@ -151,7 +151,7 @@ internal static class SentryTextureAccess
 		bool cachedPresent = TryGetCached(effectiveKey) is not null;
 		bool cachedAlive = TryGetAlive(effectiveKey) is not null;
 		var action = SentryTextureRecovery.Decide(loaded is not null, cachedPresent, cachedAlive, evictionsSpent);
-		if (action == SentryRecoveryAction.UseLoaded)
+		if (action == SentryRecoveryAction.UseDecoded)
 		{
 			return loaded;
 		}
@@ -281,7 +281,7 @@ internal static class SentryTextureAccess
 		return TryGetCached(verifyKey) == null;
 	}
 
-	private static string CacheKeyOf(string loadPath, TextureOptions options)
+	internal static string CacheKeyOf(string loadPath, TextureOptions options)
 	{
 		Resolve();
 		if (_cacheKey == null)
@@ -516,16 +516,7 @@ internal static class SentryTextureAccess
 		}
 		// Set before binding, so a missing type or member is not searched for again this session.
 		_resolved = true;
-		System.Type type = null;
-		// The first loaded assembly that defines the type is used.
-		foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-		{
-			type = assembly.GetType("Skins.Textures.TextureLibrary");
-			if (type != null)
-			{
-				break;
-			}
-		}
+		System.Type type = FindLoadedType("Skins.Textures.TextureLibrary");
 		if (type == null)
 		{
 			ReportBindFailureOnce("Skins.Textures.TextureLibrary", "type not found in any loaded assembly");
@@ -536,6 +527,23 @@ internal static class SentryTextureAccess
 		BindLoad(type);
 		BindUnload(type);
 		BindCacheKey(type);
+	}
+
+	/// <summary>
+	/// The type with this full name, from the first loaded assembly that defines it; null when none
+	/// does.
+	/// </summary>
+	internal static System.Type FindLoadedType(string fullName)
+	{
+		foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+		{
+			var type = assembly.GetType(fullName);
+			if (type != null)
+			{
+				return type;
+			}
+		}
+		return null;
 	}
 
 	private static void BindTryGetCached(System.Type type)

@@ -25,7 +25,7 @@ namespace JalvaTor.SentrySkinCompat.Pure
                 return false;
             }
 
-            return outcome is SentryApplyOutcome.Rebound or SentryApplyOutcome.ProvenUnchanged;
+            return outcome is SentryApplyOutcome.Proven or SentryApplyOutcome.ProvenAlreadyTarget;
         }
 
         /// <summary>
