@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Gear;
 using HarmonyLib;
 using JalvaTor.SentrySkinCompat.Interop;
+using JalvaTor.SentrySkinCompat.Pure;
 using Skins.Textures;
 using UnityEngine;
 using Xunit;
@@ -50,7 +51,10 @@ public sealed class JobTests
         GearPartHolder holder = Host.Spawn(Rsg);
         Assert.Contains("texPending=8", Host.Since(mark));
         Host.Frames(60);
-        Assert.Equal(2, Regex.Count(Host.Since(mark), @"settled \(Written: 4/4 [^\n]*holder instance " + holder.GetInstanceID() + " "));
+        string log = Host.Since(mark);
+        Assert.Equal(2, Regex.Count(log, @"settled \(Written: 4/4 [^\n]*holder instance " + holder.GetInstanceID() + " "));
+        // Logged once per path a session, so the whole log is read: an rsg texture always decodes.
+        Assert.DoesNotContain("decode FAILED for '" + Host.TexturePath("rsg", "_MainTex"), Host.Log);
         foreach (string slot in SentryHost.Slots)
         {
             Assert.All(Host.Textures(holder, slot), name => Assert.Equal("rsg" + slot, name));
@@ -130,12 +134,16 @@ public sealed class JobTests
         Assert.True(TextureLibrary.TryGetCached(Host.KeyOf("rsg", "_MainTex"), out Texture2D swept));
         Object.Destroy(swept);
         int mark = Host.Mark;
+        int evicted = SentryFlushQueue.RecoveryCounters.Evicted;
+        int pinnedBack = SentryFlushQueue.RecoveryCounters.Count(SentryPinRecovery.Reacquired);
         GearPartHolder holder = Host.Spawn(Rsg);
         Host.Frames(60);
         string log = Host.Since(mark);
         Assert.Contains("group pin for 'jalvator.sentry-rsg' no longer holds", log);
         Assert.Contains("pinned 6 asset(s) of 'jalvator.sentry-rsg'", log);
         Assert.Contains("texture decode recovered for '" + Host.TexturePath("rsg", "_MainTex") + "'", log);
+        Assert.Equal((evicted + 1, pinnedBack + 1),
+            (SentryFlushQueue.RecoveryCounters.Evicted, SentryFlushQueue.RecoveryCounters.Count(SentryPinRecovery.Reacquired)));
         Assert.True(TextureLibrary.TryGetCached(Host.KeyOf("rsg", "_MainTex"), out Texture2D decoded) && decoded != null);
         Assert.All(Host.Renderers(holder), renderer => Assert.Same(decoded, renderer.sharedMaterial!.GetTexture("_MainTex")));
     }
