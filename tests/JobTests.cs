@@ -41,6 +41,11 @@ public sealed class JobTests
         Assert.Matches(@"APPLY gear=23 .* outcome=Proven .* ledgerPersisted=True lease=4 key\(s\)", log);
         Assert.Equal(new[] { "Turret_Base_1_rsg", "Turret_Verticle_1_rsg" }, Host.Meshes(holder));
         Assert.Equal(4, TextureLibrary.KeysHeldBy(holder).Count);
+        // Skins' idle sweep drops the holds; the next frame's renewal takes them back.
+        Host.Frames(3);
+        TextureLibrary.ReleaseOwner(holder);
+        Host.Frames(1);
+        Assert.Equal(4, TextureLibrary.KeysHeldBy(holder).Count);
     }
 
     [Fact]
