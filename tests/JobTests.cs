@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Gear;
 using HarmonyLib;
 using JalvaTor.SentrySkinCompat.Interop;
+using JalvaTor.SentrySkinCompat.Patches;
 using JalvaTor.SentrySkinCompat.Pure;
 using Skins.Textures;
 using UnityEngine;
@@ -117,6 +118,21 @@ public sealed class JobTests
         Object.Destroy(holder.gameObject);
         Assert.Contains("released 2/2 renderer owner(s) of holder instance " + holder.GetInstanceID(), Host.Since(mark));
         Assert.Empty(TextureLibrary.KeysHeldBy(holder));
+        // A game build whose GearPartHolder declares no OnDestroy gets no hook: the next frame
+        // drops the destroyed holder instead of leasing its keys again.
+        GearPartHolder unhooked = Host.Spawn(Rsg);
+        var harmony = new Harmony(Plugin.Guid);
+        harmony.Unpatch(AccessTools.Method(typeof(GearPartHolder), nameof(GearPartHolder.OnDestroy)), HarmonyPatchType.Postfix, Plugin.Guid);
+        try
+        {
+            Object.Destroy(unhooked.gameObject);
+        }
+        finally
+        {
+            harmony.CreateClassProcessor(typeof(GearPartHolderOnDestroyPatch)).Patch();
+        }
+        Host.Frames(1);
+        Assert.Empty(TextureLibrary.KeysHeldBy(unhooked));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using JalvaTor.SentrySkinCompat.Pure;
 using Xunit;
 using static JalvaTor.SentrySkinCompat.Pure.SentryApplyOutcome;
@@ -93,6 +94,8 @@ public sealed class RuleTests
         LeaseRegisterResult moved = table.ReplaceKeys(1, "G2", new[] { "c", "d" });
         Assert.Equal(new[] { "d" }, moved.Held);
         Assert.Equal(new[] { "b", "c" }, moved.Release);
+        // A reset to a key already held keeps it.
+        Assert.Equal(new[] { "d" }, table.ResetTo(1, "G2", "d").Held);
         Assert.Equal(SentryLeaseTable.MaxKeysPerHolder, table.ReplaceKeys(2, "G1", Enumerable.Range(0, 20).Select(i => "k" + i).ToArray()).Held.Count);
         // At the holder cap a new holder evicts the lowest id, and its keys are released.
         for (int id = 3; id <= SentryLeaseTable.MaxHolders; id++)
@@ -101,6 +104,51 @@ public sealed class RuleTests
         }
         Assert.Equal(new[] { "d" }, table.ReplaceKeys(100, "G1", new[] { "y" }).Release);
         Assert.Empty(table.KeysOf(1));
+        // Two threads that register a key each for one holder at once keep both keys.
+        for (int i = 0; i < 500; i++)
+        {
+            var shared = new SentryLeaseTable();
+            var start = new Barrier(2);
+            Thread[] threads = new[] { "a", "b" }.Select(key => new Thread(() =>
+            {
+                start.SignalAndWait();
+                shared.Register(1, "G1", key);
+            })).ToArray();
+            Array.ForEach(threads, thread => thread.Start());
+            Array.ForEach(threads, thread => thread.Join());
+            Assert.Equal(2, shared.KeysOf(1).Count);
+        }
+    }
+
+    [Fact]
+    public void WhatIsForgottenOrAbortedLeavesNothingThatALaterRecordTripsOver()
+    {
+        // The engine gives negative instance ids too.
+        var owners = new SentryOwnerTable();
+        Assert.True(owners.ForgetToken(1, owners.OwnerFor(1, -42)));
+        Assert.Equal(0, owners.HolderCount);
+
+        var pins = new SentryPinLedger(4);
+        pins.Begin(RsgGroup);
+        pins.RecordKey("old");
+        pins.Abort();
+        pins.Begin(RsgGroup);
+        pins.RecordAcquired();
+        pins.RecordKey("new");
+        Assert.True(pins.Commit());
+        Assert.True(pins.Reverify(RsgGroup, key => key == "new"));
+
+        // A renderer forgotten and recorded again is the newest, so the next one over the cap
+        // evicts the earliest other renderer.
+        var bindings = new SentryMaterialBindingLedger();
+        for (int id = 1; id <= SentryMaterialBindingLedger.Capacity; id++)
+        {
+            bindings.Record(id, 5, RsgGroup);
+        }
+        bindings.Forget(1);
+        bindings.Record(1, 6, RsgGroup);
+        bindings.Record(1000, 5, RsgGroup);
+        Assert.Equal((true, false), (bindings.TryGet(1, out _, out _), bindings.TryGet(2, out _, out _)));
     }
 
     [Fact]

@@ -190,7 +190,8 @@ internal sealed class FrameLeaseRunner : MonoBehaviour
         // Iterates a copy because Drop removes entries from _owners.
         foreach (KeyValuePair<int, GearPartHolder> entry in new List<KeyValuePair<int, GearPartHolder>>(_owners))
         {
-            if (entry.Value is null)
+            // Unity's comparison, so a holder the game destroyed is dropped, not re-leased.
+            if (entry.Value == null)
             {
                 Drop(entry.Key);
                 continue;

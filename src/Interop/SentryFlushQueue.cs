@@ -277,10 +277,14 @@ internal static class SentryFlushQueue
         entry.Renderer = renderer;
 
         var count = CountUsableSlots(properties);
-        // Only the number of usable slots is compared. When it matches, the existing rows keep
-        // their cache keys, load paths, eviction counts and ledger, and only the written flags are
-        // reset below.
-        if (entry.Slots.Count != count)
+        // The rows are kept only for the same slot set: the same count, and each slot still holds
+        // the same property under the same cache key. Then they keep their load paths, eviction
+        // counts and ledger, and only the written flags are reset below.
+        var same = entry.Slots.Count == count;
+        foreach (var slot in entry.Slots)
+            same = same && properties.TryGetValue(slot.Slot, out var property) && ReferenceEquals(property, slot.Property)
+                && slot.CacheKey == SkinsLeaseAccessors.CacheKeyForLease(property, groupDirectory ?? string.Empty);
+        if (!same)
         {
             entry.Slots.Clear();
             AddSlots(entry, properties, groupDirectory);
@@ -417,13 +421,14 @@ internal static class SentryFlushQueue
             if (SentryFlushPolicy.ShouldRequestDecode(entry.Ledger.Decodes(index), texture is not null))
             {
                 // Refuse the decode entirely when the recovery policy says this slot has had enough.
-                var absentNow = SentryTextureAccess.TryGetCached(slot.CacheKey) != null;
+                // A reference test: a destroyed entry is still present in Skins' cache.
+                var presentNow = SentryTextureAccess.TryGetCached(slot.CacheKey) is not null;
                 var liveNow = texture is not null;
-                if (SentryTextureRecovery.ShouldRefuseDecode(absentNow, liveNow, slot.Evictions))
+                if (SentryTextureRecovery.ShouldRefuseDecode(presentNow, liveNow, slot.Evictions))
                 {
                     SentryTextureAccess.ReportGiveUpOnce(
                         slot.LoadPath ?? string.Empty,
-                        SentryTextureRecovery.Describe(false, absentNow, liveNow, slot.Evictions),
+                        SentryTextureRecovery.Describe(false, presentNow, liveNow, slot.Evictions),
                         slot.CacheKey
                     );
                 }

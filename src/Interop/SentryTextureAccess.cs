@@ -277,8 +277,8 @@ internal static class SentryTextureAccess
 			return false;
 		}
 		// Absence is the only true statement that the decode for this key is gone; a present
-		// entry means this eviction did not happen.
-		return TryGetCached(verifyKey) == null;
+		// entry, even a destroyed one, means this eviction did not happen.
+		return TryGetCached(verifyKey) is null;
 	}
 
 	internal static string CacheKeyOf(string loadPath, TextureOptions options)

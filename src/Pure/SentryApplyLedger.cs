@@ -95,8 +95,12 @@ public sealed class SentryApplyLedger
         // group overwrites the entry and refreshes its time.
         if (IsApplied(instanceId, groupGuid, 0, 0)) return false;
         // Only new ids are enqueued, so a re-mark with another group keeps its original FIFO
-        // position.
-        if (!_entries.ContainsKey(instanceId)) _order.Enqueue(instanceId);
+        // position. A new id first clears dead ids, such as its own expired place, from the queue.
+        if (!_entries.ContainsKey(instanceId))
+        {
+            RebuildQueue();
+            _order.Enqueue(instanceId);
+        }
         _entries[instanceId] = new Entry { GroupGuid = groupGuid, AppliedAtSeconds = nowSeconds };
         // Oldest-first eviction: the 129th distinct id evicts the first one enqueued. A dequeued
         // id that is already gone removes nothing, so the loop continues.

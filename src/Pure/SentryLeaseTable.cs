@@ -31,18 +31,21 @@ namespace JalvaTor.SentrySkinCompat.Pure
         /// </summary>
         public LeaseRegisterResult Register(int holderId, string groupGuid, string? cacheKey)
         {
-            // KeysOf takes the lock and copies. Reading here and replacing below are two separate
-            // lock sections.
-            IReadOnlyList<string> existing = KeysOf(holderId);
-            var desired = new List<string>(existing.Count + 1);
-            desired.AddRange(existing);
-            // A null or empty key is ignored, so Register without a key only re-applies the group
-            // rule.
-            if (!string.IsNullOrEmpty(cacheKey) && !desired.Contains(cacheKey!))
+            // The read and the replace share one lock section (the lock is re-entrant), so a
+            // concurrent Register cannot slip a key in between and have it released.
+            lock (_gate)
             {
-                desired.Add(cacheKey!);
+                IReadOnlyList<string> existing = KeysOf(holderId);
+                var desired = new List<string>(existing.Count + 1);
+                desired.AddRange(existing);
+                // A null or empty key is ignored, so Register without a key only re-applies the group
+                // rule.
+                if (!string.IsNullOrEmpty(cacheKey) && !desired.Contains(cacheKey!))
+                {
+                    desired.Add(cacheKey!);
+                }
+                return ReplaceKeys(holderId, groupGuid, desired, exact: false);
             }
-            return ReplaceKeys(holderId, groupGuid, desired, exact: false);
         }
 
         /// <summary>
@@ -128,12 +131,12 @@ namespace JalvaTor.SentrySkinCompat.Pure
 
                 // A group change releases every old key, including those carried over in desired.
                 // Example: holding a and b under G1, Register(h, G2, c) leaves [c] and releases a
-                // and b.
+                // and b. An exact replacement keeps the keys it names.
                 if (exact || !string.Equals(entry.GroupGuid, groupGuid, StringComparison.Ordinal))
                 {
                     foreach (string key in entry.Keys)
                     {
-                        if (!release.Contains(key))
+                        if (!release.Contains(key) && !(exact && desired.Contains(key)))
                         {
                             release.Add(key);
                         }

@@ -81,7 +81,21 @@ namespace JalvaTor.SentrySkinCompat.Pure
 
         public bool Forget(int rendererId)
         {
-            return _entries.Remove(rendererId);
+            // The id also leaves the eviction order, so a later Record queues it once, afresh.
+            if (!_entries.Remove(rendererId))
+            {
+                return false;
+            }
+            int[] keep = _order.ToArray();
+            _order.Clear();
+            foreach (int id in keep)
+            {
+                if (id != rendererId)
+                {
+                    _order.Enqueue(id);
+                }
+            }
+            return true;
         }
 
         public void Clear()
@@ -92,8 +106,8 @@ namespace JalvaTor.SentrySkinCompat.Pure
 
         private void Trim()
         {
-            // Forget does not touch the order queue, so ids that are no longer present are simply
-            // dequeued here. The 257th distinct renderer evicts the one recorded earliest.
+            // Forget takes its id out of the order queue, so the queue holds each tracked renderer
+            // once. The 257th distinct renderer evicts the one recorded earliest.
             while (_entries.Count > Capacity && _order.Count > 0)
             {
                 int oldest = _order.Dequeue();

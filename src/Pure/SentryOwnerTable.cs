@@ -127,7 +127,9 @@ namespace JalvaTor.SentrySkinCompat.Pure
                 {
                     return false;
                 }
-                int rendererId = -1;
+                // Zero stands for not found: OwnerFor never issues a token for it, while negative ids
+                // are ordinary.
+                int rendererId = 0;
                 foreach (KeyValuePair<int, object> pair in owners)
                 {
                     // Reference comparison: only the exact token handed out by OwnerFor matches.
@@ -137,7 +139,7 @@ namespace JalvaTor.SentrySkinCompat.Pure
                         break;
                     }
                 }
-                if (rendererId < 0)
+                if (rendererId == 0)
                 {
                     return false;
                 }

@@ -47,6 +47,9 @@ namespace JalvaTor.SentrySkinCompat.Pure
             {
                 return false;
             }
+            // The group is not pinned here, so any keys it has are left by an aborted or failed
+            // earlier attempt and must not join this pin.
+            _keys.Remove(guid);
             _pendingGroup = guid;
             _pendingAcquired = 0;
             return true;
