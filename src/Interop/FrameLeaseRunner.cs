@@ -66,7 +66,7 @@ internal sealed class FrameLeaseRunner : MonoBehaviour
             Plugin.LogSource?.LogError("[SentrySkinCompat] FrameLease runner could not be created: " + ex);
             return false;
         }
-        Plugin.LogSource?.LogInfo("[SentrySkinCompat] FrameLease runner created (owner-wide re-lease, bounded table " + 64 + " holders x " + 16 + " keys).");
+        Plugin.LogSource?.LogInfo("[SentrySkinCompat] FrameLease runner created (owner-wide re-lease, bounded table " + SentryLeaseTable.MaxHolders + " holders x " + SentryLeaseTable.MaxKeysPerHolder + " keys).");
         return true;
     }
 

@@ -77,7 +77,7 @@ internal static class SentryFlushQueue
     private static readonly object Gate = new();
     /// <summary>At most 32 owners, each keyed by its material instance id.</summary>
     private static readonly SentryFlushTable Table =
-        new(static payload => MaterialIdOf(((Entry)payload).Material), 32);
+        new(static payload => MaterialIdOf(((Entry)payload).Material), SentryFlushPolicy.MaxEntries);
     private static readonly SentryFlushTally Tally = new();
     private static readonly SentryRecoveryTally Recovery = new();
     /// <summary>
@@ -100,7 +100,7 @@ internal static class SentryFlushQueue
     /// </summary>
     private static readonly HashSet<string> LoggedEvictTrouble = new(StringComparer.Ordinal);
     /// <summary>How many texture decodes one tick may pay, across all owners - a budget of exactly 2.</summary>
-    private static readonly SentryFrameBudget DecodeBudget = new(2);
+    private static readonly SentryFrameBudget DecodeBudget = new(SentryFlushPolicy.MaxDecodesPerFrame);
     /// <summary>
     /// Key-source adoptions already logged this session, keyed group|renderer|slot: one line that the
     /// decode registered (held) a different key than the one the digest probe offered.
@@ -168,7 +168,7 @@ internal static class SentryFlushQueue
             groupGuid,
             groupDirectory,
             now,
-            deadlineSeconds: 20.0
+            deadlineSeconds: SentryFlushPolicy.GiveUpSeconds
         );
         string reason;
         lock (Gate)

@@ -27,7 +27,7 @@ namespace JalvaTor.SentrySkinCompat.Interop
         /// <summary>
         /// 600 s is ten minutes. The same age is passed to both Prune and IsApplied.
         /// </summary>
-        private const double LedgerMaxAgeSeconds = 600.0;
+        private const double LedgerMaxAgeSeconds = SentryApplyLedger.DefaultMaxAgeSeconds;
 
         private static readonly SentryApplyLedger Ledger = new SentryApplyLedger();
         private static readonly ReceiptBudget ApplyReceipts = new ReceiptBudget(MaxApplyReceipts);
@@ -37,7 +37,7 @@ namespace JalvaTor.SentrySkinCompat.Interop
         private static readonly ReceiptBudget ErrorReceipts = new ReceiptBudget(MaxErrorReceipts);
         private static readonly ReceiptBudget GuardedReceipts = new ReceiptBudget(MaxGuardedReceipts);
         private static readonly StableStateSkipLedger GuardedSkips = new StableStateSkipLedger();
-        private static readonly ReceiptBudget SpawnReceipts = new ReceiptBudget(64);
+        private static readonly ReceiptBudget SpawnReceipts = new ReceiptBudget(SentrySpawnReceipt.MaxReceipts);
         private static readonly SentryMaterialBindingLedger MaterialBindings = new SentryMaterialBindingLedger();
         private static SentryBindTally _bindTotal = new SentryBindTally();
         private static readonly ReceiptBudget BindFailureReceipts = new ReceiptBudget(MaxBindFailureReceipts);

@@ -9,7 +9,7 @@ namespace JalvaTor.SentrySkinCompat.Patches
     /// postfix runs.
     /// </summary>
     [HarmonyPatch(typeof(Gear.GearPartHolder), nameof(Gear.GearPartHolder.OnAllPartsSpawned))]
-    [HarmonyAfter("io.takina.gtfo.Skins")]
+    [HarmonyAfter(Plugin.SkinsGuid)]
     internal static class GearPartHolderOnAllPartsSpawnedPatch
     {
         [HarmonyPrepare]

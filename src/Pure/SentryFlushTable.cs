@@ -68,7 +68,7 @@ public sealed class SentryFlushTable
     private readonly Func<ISentryQueuePayload, int> _materialIdOf;
     private readonly List<ISentryQueuePayload> _entries;
 
-    public SentryFlushTable(Func<ISentryQueuePayload, int> materialIdOf, int capacity = 32)
+    public SentryFlushTable(Func<ISentryQueuePayload, int> materialIdOf, int capacity = SentryFlushPolicy.MaxEntries)
     {
         _materialIdOf = materialIdOf ?? throw new ArgumentNullException(nameof(materialIdOf));
         // A negative capacity clamps to 0. New rows are then always RejectedFull, and TryAdd is

@@ -165,31 +165,31 @@ namespace JalvaTor.SentrySkinCompat.Pure
             // does not change the result.
             if (!isStatic || !isPublic)
             {
-                return 0;
+                return NotUsable;
             }
 
             if (!string.Equals(name, "Load", System.StringComparison.Ordinal))
             {
-                return 0;
+                return NotUsable;
             }
 
             if (!returnsTexture || parameterTypes is null)
             {
-                return 0;
+                return NotUsable;
             }
 
             // Overloads with no parameters, or with four or more, are never usable.
             int count = parameterTypes.Length;
             if (count < 1 || count > 3)
             {
-                return 0;
+                return NotUsable;
             }
 
             // Type names are compared by exact full name with ordinal rules, so "string" or
             // "String" never matches.
             if (!string.Equals(parameterTypes[0], PathParameter, System.StringComparison.Ordinal))
             {
-                return 0;
+                return NotUsable;
             }
 
             if (count >= 2)
@@ -199,7 +199,7 @@ namespace JalvaTor.SentrySkinCompat.Pure
                 if (string.IsNullOrEmpty(optionsParameter) ||
                     !string.Equals(parameterTypes[1], optionsParameter, System.StringComparison.Ordinal))
                 {
-                    return 0;
+                    return NotUsable;
                 }
             }
 
@@ -208,7 +208,7 @@ namespace JalvaTor.SentrySkinCompat.Pure
                     ManagedParameter,
                     System.StringComparison.Ordinal))
             {
-                return 0;
+                return NotUsable;
             }
 
             // The rank is the parameter count. Example: (System.String, options, System.Boolean)
