@@ -422,7 +422,7 @@ namespace JalvaTor.SentrySkinCompat.Interop
                 return;
             }
 
-            string melding = "[SentrySkinCompat] RECEIPT#" + receiptNumber.ToString()
+            string message = "[SentrySkinCompat] RECEIPT#" + receiptNumber.ToString()
                 + " APPLY gear=" + binding.GearPersistentId.ToString()
                 + " group=" + probeGroup.Guid
                 + " holder='" + holderName + "'"
@@ -453,13 +453,13 @@ namespace JalvaTor.SentrySkinCompat.Interop
 
             if (outcome == SentryApplyOutcome.Unproven)
             {
-                Plugin.LogSource?.LogWarning(melding + lines.ToString()
+                Plugin.LogSource?.LogWarning(message + lines.ToString()
                     + " -- UNPROVEN: no renderer holds this group's target mesh; ledger entry"
                     + " withheld, texture lease dropped, next OnAllPartsSpawned retries.");
                 return;
             }
 
-            Plugin.LogSource?.LogInfo(melding + lines.ToString());
+            Plugin.LogSource?.LogInfo(message + lines.ToString());
         }
 
         private static void ReportBindFailure(
@@ -734,7 +734,7 @@ namespace JalvaTor.SentrySkinCompat.Interop
 
             _ownerFallbackLogged = true;
             Plugin.LogSource?.LogWarning("[SentrySkinCompat] renderer owner table refused a token (table cap "
-                + MaxApplyReceipts + " holders x " + MaxApplyReceipts
+                + SentryOwnerTable.MaxHolders + " holders x " + SentryOwnerTable.MaxOwnersPerHolder
                 + " renderers): falling back to the shared GearPartHolder for that renderer, which can"
                 + " starve its deferred texture write. Logged once.");
         }
@@ -1105,14 +1105,14 @@ namespace JalvaTor.SentrySkinCompat.Interop
                 return;
             }
 
-            string melding = "[SentrySkinCompat] RECEIPT#" + receiptNumber.ToString()
+            string message = "[SentrySkinCompat] RECEIPT#" + receiptNumber.ToString()
                 + " SKIP " + decision.Decision.ToString()
                 + " gear=" + (decision.Binding != null ? decision.Binding.GearPersistentId.ToString() : "?")
                 + " holder='" + holderName + "'"
                 + " instance=" + instanceId.ToString()
                 + " selection=" + selectionSource
                 + " detail=" + decision.Detail;
-            Plugin.LogSource?.LogInfo(melding);
+            Plugin.LogSource?.LogInfo(message);
         }
 
         private static SentryRendererGate EvaluateGate(UnityEngine.MeshRenderer renderer)

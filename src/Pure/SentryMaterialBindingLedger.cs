@@ -52,17 +52,17 @@ namespace JalvaTor.SentrySkinCompat.Pure
 
             // True when an entry for the renderer already existed and is overwritten. False for a
             // newly tracked renderer.
-            bool fresh = _entries.ContainsKey(rendererId);
+            bool existed = _entries.ContainsKey(rendererId);
             _entries[rendererId] = new Entry(materialId, groupGuid ?? string.Empty);
             // Only a new renderer joins the eviction order. An overwrite keeps its original place,
             // so eviction follows first recording, not latest use.
-            if (!fresh)
+            if (!existed)
             {
                 _order.Enqueue(rendererId);
                 Trim();
             }
 
-            return fresh;
+            return existed;
         }
 
         public bool TryGet(int rendererId, out int materialId, out string groupGuid)

@@ -7,7 +7,7 @@ namespace JalvaTor.SentrySkinCompat.Pure
     /// </summary>
     public static class SentrySeams
     {
-        /// <summary>When set, replaces the resolution of the voted group.</summary>
+        /// <summary>When set, replaces the lookup of the selected group.</summary>
         public static SelectionLookup? SelectionOverride { get; set; }
 
         /// <summary>When set, replaces the group GUID taken from a binding.</summary>
