@@ -113,13 +113,11 @@ namespace JalvaTor.SentrySkinCompat.Interop
             // group the selection returned.
             bool ledgerApplied = Ledger.IsApplied(instanceId, expectedGroupGuid, now, LedgerMaxAgeSeconds);
 
-            int probeSatisfied = satisfiedBefore;
-
             SentryProbe probe = new SentryProbe(
                 renderers.Count,
                 meshTargetCount,
                 resolvedTargetCount,
-                probeSatisfied,
+                satisfiedBefore,
                 ledgerApplied);
 
             SentryDecisionResult decision = SentryApplyPolicy.Decide(
@@ -164,7 +162,6 @@ namespace JalvaTor.SentrySkinCompat.Interop
             int applied = 0;
             int sharedMeshChanged = 0;
             int satisfied = 0;
-            int unchanged = 0;
             int guardedSkips = 0;
             int matTargetsFound = 0;
             int matChanged = 0;
@@ -1151,8 +1148,7 @@ namespace JalvaTor.SentrySkinCompat.Interop
         {
             try
             {
-                string name = renderer.name;
-                return name ?? "<unnamed>";
+                return renderer.name ?? "<unnamed>";
             }
             catch
             {

@@ -240,7 +240,7 @@ internal static class SentryTextureAccess
 					: new object[] { loadPath };
 			var texture = _load.Invoke(null, arguments) as Texture2D;
 			// A destroyed instance comes back as null, so no caller receives one from here.
-			return texture == null ? null : (UnityEngine.Object)texture != null ? texture : null;
+			return texture == null ? null : texture;
 		}
 		catch (Exception ex)
 		{

@@ -76,8 +76,8 @@ internal static class SentryTextureBinder
 					continue;
 				}
 				// 0 stands for "no live instance" on either side.
-				var slotId = currentAlive ? ((UnityEngine.Object)currentBinding).GetInstanceID() : 0;
-				var expectedId = liveTexture == null ? 0 : ((UnityEngine.Object)liveTexture).GetInstanceID();
+				var slotId = currentAlive ? currentBinding.GetInstanceID() : 0;
+				var expectedId = liveTexture == null ? 0 : liveTexture.GetInstanceID();
 				var action = SentryTextureBinding.Decide(true, liveTexture != null, currentAlive, slotId, expectedId, materialChanged);
 				// Only WriteFromCache touches the material. Every other action is counted as
 				// decided.
@@ -111,14 +111,14 @@ internal static class SentryTextureBinder
 	public static int MaterialId(MeshRenderer renderer)
 	{
 		var material = ReadMaterial(renderer);
-		return IsAlive(material) ? ((UnityEngine.Object)material).GetInstanceID() : 0;
+		return IsAlive(material) ? material.GetInstanceID() : 0;
 	}
 
 	public static bool IsAlive(UnityEngine.Object value)
 	{
 		// The parameter is UnityEngine.Object, so Unity's overloaded comparison applies and a
 		// destroyed object counts as dead.
-		return value != null && value != null;
+		return value != null;
 	}
 
 	private static Material ReadMaterial(MeshRenderer renderer)
@@ -171,7 +171,7 @@ internal static class SentryTextureBinder
 			material.SetTexture(slot, texture);
 			// Read back: the write counts only when the slot now holds the same live instance.
 			var now = material.GetTexture(slot);
-			return IsAlive(now) && ((UnityEngine.Object)now).GetInstanceID() == ((UnityEngine.Object)texture).GetInstanceID();
+			return IsAlive(now) && now.GetInstanceID() == texture.GetInstanceID();
 		}
 		catch (Exception ex)
 		{
