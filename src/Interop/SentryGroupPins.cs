@@ -80,7 +80,7 @@ internal static class SentryGroupPins
 
             // A fresh object per attempt. Its identity is the owner, so releasing it drops exactly
             // this pin's references and nobody else's.
-            object? owner = new();
+            object owner = new();
             bool aborted = false;
 
             try
@@ -157,7 +157,7 @@ internal static class SentryGroupPins
                 {
                     try
                     {
-                        SkinManager.ReleaseOwner(owner!);
+                        SkinManager.ReleaseOwner(owner);
                     }
                     catch (Exception ex)
                     {
@@ -171,7 +171,7 @@ internal static class SentryGroupPins
 
             // The token is stored only after a successful commit, so Reacquire and
             // ReleaseStaleOwner only ever see owners of committed pins.
-            Tokens[groupGuid] = owner!;
+            Tokens[groupGuid] = owner;
 
             Plugin.LogSource?.LogInfo(
                 $"[SentrySkinCompat] pinned {acquired} asset(s) of '{groupGuid}' for the session (survives GearPartHolder.OnDestroy and Skins idle sweep; re-verified on every apply).");
